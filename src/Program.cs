@@ -4,11 +4,13 @@ using Microsoft.AspNetCore.Components.Authorization;
 using IxroTro.Services;
 
 // The remove switch is handled before any host, port or single-instance work.
+#if WINDOWS
 if (args.Any(a => string.Equals(a, "-remove", StringComparison.OrdinalIgnoreCase) || string.Equals(a, "--remove", StringComparison.OrdinalIgnoreCase)))
 {
     IxroTro.UninstallHandler.Run();
     return;
 }
+#endif
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -65,7 +67,9 @@ builder.Services.AddSingleton<PendingLoginStore>();
 // running instance already holds.
 StartOpenUiListener(args);
 
+#if WINDOWS
 builder.Services.AddHostedService<WindowsTrayIconService>();
+#endif
 
 var app = builder.Build();
 

@@ -220,7 +220,9 @@ public sealed class DraroViaAppService
             _appState.SetShell(shell);
             // The tray icon is asked to refresh only on success. The fallback path below updates
             // AppState without requesting it.
+#if WINDOWS
             WindowsTrayIconService.RequestUpdate();
+#endif
             return shell;
         }
         catch (RpcException ex)
@@ -595,7 +597,9 @@ public sealed class DraroViaAppService
 
             client.SetStatus(new StatusRequest { Status = (int)newStatus, Period = 0 });
             await RefreshShellAsync(_appState.Shell.UserName);
+#if WINDOWS
             WindowsTrayIconService.RequestUpdate();
+#endif
             return OperationResult.Success();
         }
         catch (RpcException ex)
@@ -619,7 +623,9 @@ public sealed class DraroViaAppService
             // minutes and -1 as "until reboot".
             client.SetStatus(new StatusRequest { Status = (int)StatusFilter.Pause, Period = period });
             await RefreshShellAsync(_appState.Shell.UserName);
+#if WINDOWS
             WindowsTrayIconService.RequestUpdate();
+#endif
             return OperationResult.Success();
         }
         catch (RpcException ex)
@@ -641,7 +647,9 @@ public sealed class DraroViaAppService
             var client = _clientFactory.CreateClient();
             client.SetStatus(new StatusRequest { Status = (int)StatusFilter.Stop, Period = 0 });
             await RefreshShellAsync(_appState.Shell.UserName);
+#if WINDOWS
             WindowsTrayIconService.RequestUpdate();
+#endif
             return OperationResult.Success();
         }
         catch (RpcException ex)
@@ -663,7 +671,9 @@ public sealed class DraroViaAppService
             var client = _clientFactory.CreateClient();
             client.SetStatus(new StatusRequest { Status = (int)StatusFilter.Active, Period = 0 });
             await RefreshShellAsync(_appState.Shell.UserName);
+#if WINDOWS
             WindowsTrayIconService.RequestUpdate();
+#endif
             return OperationResult.Success();
         }
         catch (RpcException ex)
