@@ -726,10 +726,10 @@ public sealed class DraroViaAppService
     }
 
     public Task<OperationResult> AddHostAsync(string host, int access)
-        => SetHostAsync(host, access == 1 ? EnumURL.UrlInWhiteList : EnumURL.UrlInBlackList);
+        => SetHostAsync(host, access == 2 ? EnumURL.UrlInWhiteList : EnumURL.UrlInBlackList);
 
     public Task<OperationResult> ToggleHostAccessAsync(string host, bool allow)
-        => SetHostAsync(host, allow ? EnumURL.UrlInBlackList : EnumURL.UrlInWhiteList);
+        => SetHostAsync(host, allow ? EnumURL.UrlInWhiteList : EnumURL.UrlInBlackList);
 
     public async Task<OperationResult> DeleteHostAsync(string host)
     {

@@ -95,8 +95,9 @@ public partial class Home : ComponentBase
         _busy = false;
         _errorMessage = result.ErrorMessage;
         // Reloads with no id because the removed profile may no longer exist; this runs even when
-        // removal failed.
+        // removal failed, and a refusal stays shown unless the reload fails itself.
         await LoadAsync();
+        _errorMessage ??= result.ErrorMessage;
     }
 
     private async Task SynchronizeAsync()
