@@ -125,9 +125,9 @@ public sealed class JobTests(PanelFixture fixture)
         await using var __ = ctx;
         var layout = ctx.Render<MainLayout>();
 
-        Click(layout, "Выключить");
-        layout.Find("input[value='60']").Change("60");
-        Click(layout, "Применить");
+        layout.WaitForAssertion(() => Click(layout, "Выключить"), Wait);
+        layout.WaitForAssertion(() => layout.Find("input[value='60']").Change("60"), Wait);
+        layout.WaitForAssertion(() => Click(layout, "Применить"), Wait);
         layout.WaitForAssertion(() => Assert.Contains("Приостановлен (60 мин)", layout.Markup), Wait);
         Click(layout, "Включить");
 
