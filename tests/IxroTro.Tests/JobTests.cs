@@ -5,7 +5,10 @@ using IxroTro.Components.Layout;
 using IxroTro.Components.Pages;
 using IxroTro.Models;
 using IxroTro.Services;
+using System.Security.Claims;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -62,6 +65,8 @@ public sealed class JobTests(PanelFixture fixture)
         var (scope, ctx) = fixture.NewCircuit();
         using var _ = scope;
         await using var __ = ctx;
+        // The circuit's request context is the anonymous one the login page was opened with.
+        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext();
         var nav = ctx.Services.GetRequiredService<NavigationManager>();
         nav.NavigateTo("/account/login?returnUrl=%2Fhosts");
         var page = ctx.Render<Login>();
@@ -79,6 +84,8 @@ public sealed class JobTests(PanelFixture fixture)
 
         Assert.Equal("/hosts", handler.Headers.Location!.OriginalString);
         Assert.Equal(HttpStatusCode.OK, hosts.StatusCode);
+        var state = await ctx.Services.GetRequiredService<AuthenticationStateProvider>().GetAuthenticationStateAsync();
+        Assert.Equal("login@test", state.User.Identity?.Name);
     }
 
     [Fact]
@@ -93,6 +100,17 @@ public sealed class JobTests(PanelFixture fixture)
         Assert.EndsWith("/account/logout-handler", page.Headers.Location!.OriginalString);
         Assert.Equal("/account/login", handler.Headers.Location!.OriginalString);
         Assert.Equal(HttpStatusCode.Redirect, home.StatusCode);
+
+        // The handler's request still carries the signed-in user while the program signs out.
+        using var scope = fixture.Factory.Services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
+        {
+            User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.Name, "logout@test")], "Cookies")),
+            RequestServices = scope.ServiceProvider
+        };
+        await scope.ServiceProvider.GetRequiredService<DraroViaAppService>().LogoutAsync();
+        var state = await scope.ServiceProvider.GetRequiredService<AuthenticationStateProvider>().GetAuthenticationStateAsync();
+        Assert.False(state.User.Identity?.IsAuthenticated);
     }
 
     [Fact]

@@ -77,6 +77,16 @@ public sealed class RuleTests(PanelFixture fixture)
         Assert.Equal("Запрещён", JobTests.Access(page, "f.import"));
         Assert.Null(JobTests.Access(page, "Ресурс"));
         Assert.DoesNotContain("a comment", page.Markup);
+
+        // A file over 5 MB is refused; the refusal stays shown after the list reloads.
+        page.FindComponent<Microsoft.AspNetCore.Components.Forms.InputFile>().UploadFiles(InputFileContent.CreateFromText(new string('#', 5 * 1024 * 1024 + 1), "big.csv"));
+
+        page.WaitForAssertion(() =>
+        {
+            page.Find("#hostNew");
+            Assert.Contains("Не удалось импортировать файл", page.Find(".validation-message").TextContent);
+        }, Wait);
+        Assert.Equal("Разрешён", JobTests.Access(page, "a.import"));
     }
 
     [Fact]

@@ -10,6 +10,7 @@ public sealed class AppAuthState : AuthenticationStateProvider
 
     private readonly IHttpContextAccessor _httpContextAccessor;
     private ClaimsPrincipal _currentUser = Anonymous;
+    private bool _signedInOrOut;
 
     public AppAuthState(IHttpContextAccessor httpContextAccessor)
     {
@@ -18,14 +19,15 @@ public sealed class AppAuthState : AuthenticationStateProvider
 
     public override Task<AuthenticationState> GetAuthenticationStateAsync()
     {
-        // An authenticated HttpContext user wins. An anonymous request resets to Anonymous, and
-        // with no HttpContext the last cached principal is kept.
+        // Until SignIn or SignOut sets the principal, an authenticated HttpContext user wins and
+        // an anonymous request resets to Anonymous. With no HttpContext, or after SignIn or
+        // SignOut, the last cached principal is kept.
         var httpUser = _httpContextAccessor.HttpContext?.User;
-        if (httpUser?.Identity?.IsAuthenticated == true)
+        if (!_signedInOrOut && httpUser?.Identity?.IsAuthenticated == true)
         {
             _currentUser = httpUser;
         }
-        else if (_httpContextAccessor.HttpContext != null)
+        else if (!_signedInOrOut && _httpContextAccessor.HttpContext != null)
         {
             _currentUser = Anonymous;
         }
@@ -43,12 +45,14 @@ public sealed class AppAuthState : AuthenticationStateProvider
         ], "ApplicationCookie", ClaimTypes.Name, ClaimTypes.Role);
 
         _currentUser = new ClaimsPrincipal(identity);
+        _signedInOrOut = true;
         NotifyAuthenticationStateChanged(GetAuthenticationStateAsync());
     }
 
     public void SignOut()
     {
         _currentUser = Anonymous;
+        _signedInOrOut = true;
         NotifyAuthenticationStateChanged(GetAuthenticationStateAsync());
     }
 }

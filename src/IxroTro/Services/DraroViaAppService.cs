@@ -402,6 +402,8 @@ public sealed class DraroViaAppService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "[SavePolicyBlockedExtensions] Error.");
+                // Handed on to the outer handlers, so the save reports the failure.
+                throw;
             }
 
             // The profile is reloaded from the service after saving, so AppState holds the stored

@@ -208,8 +208,8 @@ public sealed class WindowsTrayIconService : BackgroundService
         try
         {
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
-            var cancelHandle = new ManualResetEventSlim(false);
-            stoppingToken.Register(() => cancelHandle.Set());
+            using var cancelHandle = new ManualResetEventSlim(false);
+            using var reg = stoppingToken.Register(() => cancelHandle.Set());
 
             while (!stoppingToken.IsCancellationRequested)
             {

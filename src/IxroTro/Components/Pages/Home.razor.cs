@@ -106,7 +106,9 @@ public partial class Home : ComponentBase
         var result = await AppService.SynchronizePoliciesAsync();
         _busy = false;
         _errorMessage = result.ErrorMessage;
-        // _model may be null if the last load failed; a null id is then passed to LoadAsync.
+        // _model may be null if the last load failed; a null id is then passed to LoadAsync. A
+        // synchronization error stays shown unless the reload fails itself.
         await LoadAsync(_model?.SelectedProfileId);
+        _errorMessage ??= result.ErrorMessage;
     }
 }

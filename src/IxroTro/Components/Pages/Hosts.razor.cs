@@ -157,8 +157,11 @@ namespace IxroTro.Components.Pages
             }
 
             // The reload runs after the finally block on every path, so the list shows whatever
-            // the import managed to add.
+            // the import managed to add; the import's error stays shown unless the reload fails
+            // itself.
+            var importError = _errorMessage;
             await LoadAsync();
+            _errorMessage ??= importError;
         }
         protected override async Task OnInitializedAsync()
         {

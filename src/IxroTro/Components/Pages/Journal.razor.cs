@@ -59,7 +59,14 @@ namespace IxroTro.Components.Pages
             this._loading = true;
             this._errorMessage = null;
 
-            OperationResult<JournalPageModel> res = await this.AppService.GetJournalAsync(this._period, null);
+            JournalPeriod period = this._period;
+            OperationResult<JournalPageModel> res = await this.AppService.GetJournalAsync(period, null);
+            // A load for a period that was switched away from meanwhile is dropped; the newer
+            // load fills the model and clears the loading state.
+            if (period != this._period)
+            {
+                return;
+            }
 
             // Cleared before the result is checked, so both outcomes leave the loading state. On
             // failure _model keeps the previous value, so the last loaded records stay visible
