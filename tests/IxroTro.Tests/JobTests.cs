@@ -1,11 +1,11 @@
 using System.Net;
+using System.Security.Claims;
 using System.Text;
 using Bunit;
 using IxroTro.Components.Layout;
 using IxroTro.Components.Pages;
 using IxroTro.Models;
 using IxroTro.Services;
-using System.Security.Claims;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Http;
