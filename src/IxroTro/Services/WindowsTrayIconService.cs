@@ -54,7 +54,7 @@ public sealed class WindowsTrayIconService : BackgroundService
     public WindowsTrayIconService(
         ILogger<WindowsTrayIconService> logger,
         IServiceProvider serviceProvider,
-        Microsoft.Extensions.Configuration.IConfiguration configuration,
+        IConfiguration configuration,
         IHostApplicationLifetime lifetime)
     {
         _logger = logger;
@@ -139,18 +139,17 @@ public sealed class WindowsTrayIconService : BackgroundService
             // открыть процессы, запущенные под другими учётными записями.
             var security = new EventWaitHandleSecurity();
             // World SID (Everyone)
-            var WorldSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            var worldSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             security.AddAccessRule(new EventWaitHandleAccessRule(
-                WorldSid, 
+                worldSid, 
                 EventWaitHandleRights.FullControl,
                 AccessControlType.Allow));
-                bool createdNew;
-                openUiEvent = EventWaitHandleAcl.Create(
-                    false,
-                    EventResetMode.AutoReset,
-                    OpenUiEventName,
-                    out createdNew,
-                    security);
+            openUiEvent = EventWaitHandleAcl.Create(
+                false,
+                EventResetMode.AutoReset,
+                OpenUiEventName,
+                out _,
+                security);
         }
         catch (Exception ex)
         {
@@ -207,7 +206,6 @@ public sealed class WindowsTrayIconService : BackgroundService
 
         try
         {
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
             using var cancelHandle = new ManualResetEventSlim(false);
             using var reg = stoppingToken.Register(() => cancelHandle.Set());
 
@@ -375,7 +373,7 @@ public sealed class WindowsTrayIconService : BackgroundService
 
         var args = Environment.GetCommandLineArgs();
         // Either switch, in any letter case, suppresses the window shown at startup.
-        bool hasBackgroundArg = System.Linq.Enumerable.Any(args, a => 
+        bool hasBackgroundArg = args.Any(a => 
             string.Equals(a, "--background", StringComparison.OrdinalIgnoreCase) || 
             string.Equals(a, "-start", StringComparison.OrdinalIgnoreCase));
         if (!hasBackgroundArg)
@@ -653,7 +651,7 @@ public sealed class WindowsTrayIconService : BackgroundService
         try
         {
             _statusWindow = new TrayStatusWindow(_serviceProvider, _logger, _appUrl, login);
-            System.Windows.Forms.Integration.ElementHost.EnableModelessKeyboardInterop(_statusWindow);
+            ElementHost.EnableModelessKeyboardInterop(_statusWindow);
             // Unlike the filter windows, closing this one does not refresh the tray state.
             _statusWindow.Closed += (_, _) => _statusWindow = null;
 
@@ -711,7 +709,7 @@ public sealed class WindowsTrayIconService : BackgroundService
         {
             var login = GetSavedLogin();
             _unblockWindow = new UnblockRequestWindow(_serviceProvider, _logger, _appUrl, domain, login);
-            System.Windows.Forms.Integration.ElementHost.EnableModelessKeyboardInterop(_unblockWindow);
+            ElementHost.EnableModelessKeyboardInterop(_unblockWindow);
             _unblockWindow.Closed += (_, _) => _unblockWindow = null;
             _unblockWindow.Show();
             _unblockWindow.Activate();
@@ -828,7 +826,7 @@ public sealed class WindowsTrayIconService : BackgroundService
         try
         {
             _updateWindow = new UpdateWindow(_serviceProvider, _logger, version);
-            System.Windows.Forms.Integration.ElementHost.EnableModelessKeyboardInterop(_updateWindow);
+            ElementHost.EnableModelessKeyboardInterop(_updateWindow);
             _updateWindow.Closed += (_, _) => _updateWindow = null;
             _updateWindow.Show();
             _updateWindow.Activate();
