@@ -54,7 +54,7 @@ builder.Services.AddScoped<AppState>();
 builder.Services.AddScoped<DraroViaGrpcClientFactory>();
 builder.Services.AddScoped<DraroViaAppService>();
 
-// AppAuthState:ログインフロー・ログアウト専用
+// AppAuthState: the sign-in and sign-out state of the login and logout flows
 builder.Services.AddScoped<AppAuthState>();
 // The same scoped AppAuthState instance serves as the AuthenticationStateProvider.
 builder.Services.AddScoped<AuthenticationStateProvider>(sp =>

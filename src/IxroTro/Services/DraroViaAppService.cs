@@ -172,7 +172,6 @@ public sealed class DraroViaAppService
             var status = client.GetStatus(new Empty());
 
             var statusFilter = (StatusFilter)status.Status;
-            var statusCode = (int)statusFilter;
             var period = status.Period;
 
             string statusText;
@@ -211,7 +210,7 @@ public sealed class DraroViaAppService
                 VersionInfo = version.Version,
                 StatusActionText = actionText,
                 StatusText = statusText,
-                StatusCode = statusCode,
+                StatusCode = status.Status,
                 Period = period,
                 IsAuthenticated = isAuthenticated,
                 UserName = userName ?? string.Empty
@@ -307,7 +306,7 @@ public sealed class DraroViaAppService
             {
                 var filesReply = client.GetFileTypesAndExtensions(new Empty());
                 var blockedReply = client.GetPolicyBlockedExtensions(new ProfileDefault { GuidProfile = selectedProfile.Data.GuidProfile });
-                var blockedSet = new HashSet<int>((blockedReply.ExtensionIds));
+                var blockedSet = new HashSet<int>(blockedReply.ExtensionIds);
                 model.FileTypes = filesReply.FileTypes.Select(ft => new FileTypeItemModel
                 {
                     Id = ft.Id,

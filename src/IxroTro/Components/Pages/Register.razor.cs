@@ -81,7 +81,7 @@ public class Register : ComponentBase
         builder.OpenComponent<EditForm>(10);
         builder.AddComponentParameter(11, "Model", _model);
         // OnValidSubmit passes an EditContext; the parameterless handler ignores it.
-        builder.AddComponentParameter(12, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, new Func<Task>(OnValidSubmitAsync)));
+        builder.AddComponentParameter(12, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, OnValidSubmitAsync));
         builder.AddComponentParameter(13, "class", "npl-login-form");
         builder.AddAttribute(14, "ChildContent", (RenderFragment<EditContext>)(context => formBuilder =>
         {
