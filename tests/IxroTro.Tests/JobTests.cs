@@ -267,13 +267,13 @@ public sealed class JobTests(PanelFixture fixture)
         page.Find("#journalSearch").Input("НОВОСТ");
         Assert.Contains("today.example", page.Markup);
         page.Find("#journalSearch").Input("nothing-like-this");
-        Assert.Contains("Записи за выбранный период отсутствуют", page.Markup);
+        page.WaitForAssertion(() => Assert.Contains("Записи за выбранный период отсутствуют", page.Markup), Wait);
         page.Find("#journalSearch").Input("");
-        Assert.True(page.Markup.IndexOf("ivan") < page.Markup.IndexOf("boris"));
+        page.WaitForAssertion(() => Assert.True(page.Markup.IndexOf("ivan") < page.Markup.IndexOf("boris")), Wait);
         page.FindAll("th").First(th => th.TextContent == "Пользователь").Click();
-        Assert.True(page.Markup.IndexOf("boris") < page.Markup.IndexOf("ivan"));
+        page.WaitForAssertion(() => Assert.True(page.Markup.IndexOf("boris") < page.Markup.IndexOf("ivan")), Wait);
         Click(page, "Экспорт в CSV");
-        ctx.JSInterop.VerifyInvoke("eval");
+        page.WaitForAssertion(() => ctx.JSInterop.VerifyInvoke("eval"), Wait);
         Click(page, "Очистить журнал");
 
         page.WaitForAssertion(() => Assert.Contains("Записи за выбранный период отсутствуют", page.Markup), Wait);
